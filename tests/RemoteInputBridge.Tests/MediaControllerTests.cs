@@ -74,14 +74,6 @@ namespace RemoteInputBridge.Tests
         }
 
         [Fact]
-        public void NoPlaylistMeansNoSession()
-        {
-            Start();
-            Assert.False(WaitFor(s => true).HasSession);
-            Assert.False(media.GetSnapshot().HasSession);
-        }
-
-        [Fact]
         public void CommandsChangeTheSession()
         {
             Start("app.one|Song A|Artist A|Album A|240|", "app.one|Song B|Artist B|Album B|185|");
@@ -101,12 +93,14 @@ namespace RemoteInputBridge.Tests
         }
 
         [Fact]
-        public void KeysGoToSendInput()
+        public void WithoutSessionKeysGoToSendInput()
         {
             string log = Path.Combine(folder, "input.log");
             Environment.SetEnvironmentVariable("RIB_INPUT_LOG", log);
             Start();
-            WaitFor(s => !s.HasSession);
+            // Without a playlist there is no session, and play_pause goes out as a media key.
+            Assert.False(WaitFor(s => true).HasSession);
+            Assert.False(media.GetSnapshot().HasSession);
 
             media.HandleAction("vol_up", 0);
             media.HandleAction("vol_mute", 0);
