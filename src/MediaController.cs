@@ -52,6 +52,7 @@ public sealed class MediaController : IDisposable
     /// </summary>
     private MediaStateInfo lastState = new();
     private readonly object stateLock = new();
+    private readonly object pollLock = new();
     private readonly object seekLock = new();
     /// <summary>
     /// This flag, pendingSeekSec and seekWorkerRunning are touched only under seekLock. Together
@@ -121,6 +122,9 @@ public sealed class MediaController : IDisposable
     {
         if (disposed || manager == null) return;
         if (!forceEmit && !hasClients) return;
+        // One poll at a time touches the art cache and signature: a timer poll that finds another
+        // running is skipped, and a forced poll waits for it.
+        if (!Monitor.TryEnter(pollLock, forceEmit ? Timeout.Infinite : 0)) return;
         try
         {
             var session = manager.GetCurrentSession();
@@ -142,11 +146,13 @@ public sealed class MediaController : IDisposable
                         var thumbKey = info.AppId + "|" + info.Title + "|" + info.Artist;
                         if (thumbKey != lastThumbKey)
                         {
-                            lastThumbKey = thumbKey;
-                            // Art is read only when the key changes. If an app swaps artwork
-                            // without changing title or artist, the cached images are kept.
+                            // Art is read only when the key changes. The key is kept only once art
+                            // was read, so art not yet available is tried again on the next poll.
+                            // If an app swaps artwork without changing title or artist, the cached
+                            // images are kept.
                             lastThumbBase64 = ReadThumbnailDataUrl(props.Thumbnail, out var liveArt);
                             lastLiveArtBase64 = liveArt;
+                            lastThumbKey = lastThumbBase64.Length > 0 ? thumbKey : "";
                         }
                         info.ThumbBase64 = lastThumbBase64;
                         info.LiveArtBase64 = lastLiveArtBase64;
@@ -218,6 +224,7 @@ public sealed class MediaController : IDisposable
             }
         }
         catch { }
+        finally { Monitor.Exit(pollLock); }
     }
 
     /// <summary>

@@ -60,10 +60,12 @@ namespace RemoteInputBridge.Tests
         [Fact]
         public void ReportsTrackStateAndArt()
         {
-            using (var cover = new Bitmap(800, 600)) cover.Save(Path.Combine(folder, "cover.png"), ImageFormat.Png);
             Start("app.one|Song A|Artist A|Album A|240|cover.png", "app.one|Song B|Artist B|Album B|185|");
+            // The cover is not there yet when the track starts; a later poll reads it.
+            Assert.Equal("", WaitFor(s => s.HasSession).ThumbBase64);
+            using (var cover = new Bitmap(800, 600)) cover.Save(Path.Combine(folder, "cover.png"), ImageFormat.Png);
 
-            var state = WaitFor(s => s.HasSession);
+            var state = WaitFor(s => s.ThumbBase64.Length > 0);
             Assert.Equal(new object[] { "app.one", "Song A", "Artist A", "Album A", true, 240.0 },
                 new object[] { state.AppId, state.Title, state.Artist, state.Album, state.IsPlaying, state.DurationSec });
             Assert.StartsWith("data:image/jpeg;base64,", state.ThumbBase64);
