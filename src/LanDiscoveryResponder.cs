@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -182,12 +183,12 @@ namespace RemoteInputBridge
             ushort.TryParse(parts[3], out buttons);
             // Invariant culture keeps the dot as decimal separator whatever the PC's regional
             // settings; a field that fails to parse becomes 0.
-            double.TryParse(parts[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out lx);
-            double.TryParse(parts[5], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ly);
-            double.TryParse(parts[6], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out rx);
-            double.TryParse(parts[7], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ry);
-            double.TryParse(parts[8], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out lt);
-            double.TryParse(parts[9], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out rt);
+            double.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out lx);
+            double.TryParse(parts[5], NumberStyles.Float, CultureInfo.InvariantCulture, out ly);
+            double.TryParse(parts[6], NumberStyles.Float, CultureInfo.InvariantCulture, out rx);
+            double.TryParse(parts[7], NumberStyles.Float, CultureInfo.InvariantCulture, out ry);
+            double.TryParse(parts[8], NumberStyles.Float, CultureInfo.InvariantCulture, out lt);
+            double.TryParse(parts[9], NumberStyles.Float, CultureInfo.InvariantCulture, out rt);
             UdpGamepadReceived(parts[2], buttons, lx, ly, rx, ry, lt, rt);
         }
 
@@ -236,9 +237,8 @@ namespace RemoteInputBridge
                     if (data == null || data.Length < 12) continue;
 
                     // QR=1 的报文属于响应，避免响应相互触发造成广播风暴
-                    byte flags2 = data[2];
                     // The high bit of the third byte is the QR flag.
-                    if ((flags2 & 0x80) != 0) continue;
+                    if ((data[2] & 0x80) != 0) continue;
 
                     // 在报文里匹配目标服务类型 RRSTYPE（简易字节序匹配）
                     bool want = ContainsAsciiIgnoreCase(data, targetService);
@@ -247,9 +247,8 @@ namespace RemoteInputBridge
                     bool wantDQ = !want && ContainsAsciiIgnoreCase(data, targetDQ);
                     if (!want && !wantDQ) continue;
 
-                    byte[] reply;
                     // A null reply means the address is not IPv4, so nothing is sent.
-                    reply = BuildMdnsResponsePacket(120, wantDQ);
+                    byte[] reply = BuildMdnsResponsePacket(120, wantDQ);
                     if (reply == null || reply.Length == 0) continue;
 
                     // 标准 mDNS：QU 响应通常直接回到多播组，由各监听器就绪处过滤
