@@ -413,7 +413,7 @@ public sealed class MediaController : IDisposable
             if (stream == null || stream.Size == 0 || stream.Size > 8 * 1024 * 1024) return "";
             // The cast cannot overflow because the size was capped at 8 MB above.
             var size = (uint)stream.Size;
-            using var reader = new Windows.Storage.Streams.DataReader(stream.GetInputStreamAt(0));
+            using var reader = new DataReader(stream.GetInputStreamAt(0));
             var loaded = AwaitOp(reader.LoadAsync(size), 1200);
             if (loaded == 0) return "";
             var bytes = new byte[loaded];

@@ -74,10 +74,9 @@ namespace RemoteInputBridge
                 AddBits(bits, (padi++) % 2 == 0 ? 0xEC : 0x11, 8);
             }
             byte[] data = new byte[cw];
-            idx = 0;
             // Packs the bit list back into bytes, most significant bit first; the list is exactly
             // cw × 8 long here.
-            for (; idx < cw; idx++)
+            for (idx = 0; idx < cw; idx++)
             {
                 int v = 0;
                 for (int bi = 0; bi < 8; bi++) v = (v << 1) | bits[idx * 8 + bi];
@@ -157,7 +156,7 @@ namespace RemoteInputBridge
             using (Graphics g = Graphics.FromImage(bmp))
             {
                 g.Clear(Color.White);
-                using (System.Drawing.SolidBrush b = new System.Drawing.SolidBrush(Color.FromArgb(18, 18, 22)))
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(18, 18, 22)))
                 {
                     for (int r = 0; r < n; r++)
                         for (int c = 0; c < n; c++)
